@@ -82,8 +82,8 @@ namespace SyreTor.AgentAPI
 				// We are working with the server in a multiprocess environment.
 				// We need to register our branch in the Channel.
 				RemotingHelper.RegisterClientChannel();
-
-
+				EventsDispatcher = RemotingHelper.GetRemoteModule<IEventsDispatcher>(Environment.MachineName, this.Port, true);
+				EventsDispatcher.SubscribeGlobalHandler(EventsDispatcherGlobalHandler);
 			}
 			catch (Exception ex)
 			{
@@ -460,6 +460,10 @@ namespace SyreTor.AgentAPI
 		/// <returns></returns>
 		public string StartByProcessIdUserAndSessionName(int aProcessId, bool aIsNewSession, string aUserName, string aSessionName, int port = -1)
 		{
+			if (port == -1)
+			{
+				port = this.Port;
+			}
             return StartByProcessIdInner(Environment.MachineName, port, aIsNewSession, aProcessId, false, aUserName, aSessionName);
 		}
 
