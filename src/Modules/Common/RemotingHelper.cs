@@ -32,6 +32,7 @@ namespace SyreTor.Modules.Common.Helpers
 
 				IDictionary properties = new Hashtable();
 				properties["port"] = 0;
+				properties["machineName"] = Environment.MachineName; // the local Agent calls back by this machine's name
 				BinaryServerFormatterSinkProvider serverProvider = new BinaryServerFormatterSinkProvider();
 				serverProvider.TypeFilterLevel = TypeFilterLevel.Full;
 				_clientChannel = new TcpChannel(properties, new BinaryClientFormatterSinkProvider(), serverProvider);
