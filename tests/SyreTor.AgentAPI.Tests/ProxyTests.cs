@@ -31,6 +31,12 @@ namespace SyreTor.AgentAPI.Tests
 			return UsersAndSessions().Descendants("Session").SingleOrDefault(s => s.Attribute("SessionId").Value == new Guid(sessionId).ToString());
 		}
 
+		private string UserDomainAndComment(string sessionId)
+		{
+			XElement session = Session(sessionId);
+			return String.Join("|", new[] { "UserName", "DomainName", "Comment" }.Select(name => session.Attribute(name).Value));
+		}
+
 		private object WaitForAsyncResult()
 		{
 			for (int i = 0; i < 100 && !_proxy.Completed; i++)
@@ -153,9 +159,9 @@ namespace SyreTor.AgentAPI.Tests
 			string id = _proxy.StartByProcessId(1, true);
 
 			_proxy.UpdateSession(id, "DOM\\first", "DOM", "local");
-			Assert.Equal("DOM\\first|DOM|local", String.Join("|", new[] { "UserName", "DomainName", "Comment" }.Select(name => Session(id).Attribute(name).Value)));
+			Assert.Equal("DOM\\first|DOM|local", UserDomainAndComment(id));
 			_proxy.UpdateSession(id, "OTHER\\second", "OTHER", "remote", ".", _proxy.Port);
-			Assert.Equal("OTHER\\second|OTHER|remote", String.Join("|", new[] { "UserName", "DomainName", "Comment" }.Select(name => Session(id).Attribute(name).Value)));
+			Assert.Equal("OTHER\\second|OTHER|remote", UserDomainAndComment(id));
 		}
 
 		[Fact]
