@@ -44,7 +44,7 @@ namespace SyreTor.AgentAPI
 		#endregion Types
 
 		#region Members
-		private bool _completed;
+		private volatile bool _completed;
 		private object _asyncResult;
 
 		private string _agentProcessPath = String.Empty;
@@ -175,37 +175,65 @@ namespace SyreTor.AgentAPI
 
 		private void StartByDomainNameCallback(IAsyncResult result)
 		{
+			try
+			{
+				_asyncResult = _startByDomainNameAsync.EndInvoke(result);
+			}
+			catch (Exception ex)
+			{
+				Log.Warning("Proxy:StartByDomainNameCallback: Error occurred in the async call: {0}", ex.Message);
+			}
 			_completed = true;
-			_asyncResult = _startByDomainNameAsync.EndInvoke(result);
 		}
 
 		private void StartByProcessIdCallback(IAsyncResult result)
 		{
+			try
+			{
+				_asyncResult = _startByProcessIdAsync.EndInvoke(result);
+			}
+			catch (Exception ex)
+			{
+				Log.Warning("Proxy:StartByProcessIdCallback: Error occurred in the async call: {0}", ex.Message);
+			}
 			_completed = true;
-			_asyncResult = _startByProcessIdAsync.EndInvoke(result);
 		}
 
 		private void StartByProcessIdAgentInfoCallback(IAsyncResult result)
 		{
+			try
+			{
+				_asyncResult = _startByProcessIdAgentInfoAsync.EndInvoke(result);
+			}
+			catch (Exception ex)
+			{
+				Log.Warning("Proxy:StartByProcessIdAgentInfoCallback: Error occurred in the async call: {0}", ex.Message);
+			}
 			_completed = true;
-			_asyncResult = _startByProcessIdAgentInfoAsync.EndInvoke(result);
 		}
 
 		private void StopCallback(IAsyncResult result)
 		{
+			try
+			{
+				_asyncResult = _stopAsync.EndInvoke(result);
+			}
+			catch (Exception ex)
+			{
+				Log.Warning("Proxy:StopCallback: Error occurred in the async call: {0}", ex.Message);
+			}
 			_completed = true;
-			_asyncResult = _stopAsync.EndInvoke(result);
 		}
         private void GetUsersAndSessionsCallback(IAsyncResult result)
         {
-            _completed = true;
             _asyncResult = _getUsersAndSessionsAsync.EndInvoke(result);
+            _completed = true;
         }
 
         private void ExecuteHealthCheckCallback(IAsyncResult result)
         {
-            _completed = true;
             _asyncResult = _executeHealthCheckAsync.EndInvoke(result);
+            _completed = true;
         }
 
         private object[,] GenerateArrayFromEventData(DispatcherEventData eventData)
@@ -234,7 +262,7 @@ namespace SyreTor.AgentAPI
 		}
 
 		/// <summary>
-		/// Async call result (successful)
+		/// Async call result (successful); null when the call failed
 		/// </summary>
 		public object AsyncResult
 		{

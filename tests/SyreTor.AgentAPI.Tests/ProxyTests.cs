@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Xml.Linq;
 using System.Xml.Serialization;
 using SyreTor.BusinessEntities;
@@ -39,9 +38,9 @@ namespace SyreTor.AgentAPI.Tests
 
 		private object WaitForAsyncResult()
 		{
-			for (int i = 0; i < 100 && !_proxy.Completed; i++)
+			DateTime deadline = DateTime.Now.AddSeconds(10);
+			while (!_proxy.Completed && DateTime.Now < deadline)
 			{
-				Thread.Sleep(100);
 			}
 			Assert.True(_proxy.Completed);
 			return _proxy.AsyncResult;
@@ -200,10 +199,12 @@ namespace SyreTor.AgentAPI.Tests
 		}
 
 		[Fact]
-		public void NoAgentAtThePort_StartAndStopThrow_QueriesAnswerEmpty()
+		public void NoAgentAtThePort_StartAndStopThrow_OrCompleteWithNoResult_QueriesAnswerEmpty()
 		{
 			Assert.ThrowsAny<Exception>(() => _proxy.StartByProcessId(1, true, NoAgentPort));
 			Assert.ThrowsAny<Exception>(() => _proxy.StopBySessionId(Guid.NewGuid().ToString(), true, NoAgentPort));
+			_proxy.StopShortEx(true, Guid.NewGuid().ToString(), true, "DOM\\async", NoAgentPort);
+			Assert.Null(WaitForAsyncResult());
 			Assert.Equal(String.Empty, _proxy.GetUsersAndSessions(_machine, NoAgentPort, false));
 			Assert.Equal(String.Empty, _proxy.ExecuteHealthCheck(_machine, NoAgentPort, false));
 		}
