@@ -164,10 +164,17 @@ namespace SyreTor.AgentAPI
             apProcesses = Process.GetProcesses();
             foreach (Process theProcess in apProcesses)
             {
-                if (theProcess.ProcessName.StartsWith(processName))
+                try
                 {
-                    toRet = true;
-                    break;
+                    if (theProcess.ProcessName.StartsWith(processName))
+                    {
+                        toRet = true;
+                        break;
+                    }
+                }
+                catch (InvalidOperationException)
+                {
+                    // the process exited after the list was taken
                 }
             }
             return (toRet);
@@ -903,11 +910,11 @@ namespace SyreTor.AgentAPI
                     agentProcess.StartInfo.UseShellExecute = true;
                     agentProcess.Start();
 
-                    while (!IsProcessRunning(CaptureProcName))
+                    while (!IsProcessRunning(CaptureProcName) && !agentProcess.HasExited)
                     {
                         System.Threading.Thread.Sleep(200);
                     }
-                    toRet = true;
+                    toRet = IsProcessRunning(CaptureProcName);
                 }
                 catch (Exception)
                 {
@@ -926,9 +933,16 @@ namespace SyreTor.AgentAPI
                 apProcesses = Process.GetProcesses();
                 foreach (Process theProcess in apProcesses)
                 {
-                    if (theProcess.ProcessName.StartsWith(ClientExeName) || theProcess.ProcessName.StartsWith(CaptureProcName))
+                    try
                     {
-                        theProcess.Kill();
+                        if (theProcess.ProcessName.StartsWith(ClientExeName) || theProcess.ProcessName.StartsWith(CaptureProcName))
+                        {
+                            theProcess.Kill();
+                        }
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        // the process exited after the list was taken
                     }
                 }
 

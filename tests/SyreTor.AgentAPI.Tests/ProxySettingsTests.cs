@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using SyreTor.Modules.Common.BaseTypes;
 using SyreTor.Modules.Common.Helpers;
 using Xunit;
@@ -20,10 +21,11 @@ namespace SyreTor.AgentAPI.Tests
 		}
 
 		[Fact]
-		public void WithoutThoseSettings_PortIsTheDefault_AndAMissingAgentProgramIsNotStarted()
+		public async Task WithoutThoseSettings_PortIsTheDefault_AndAnAgentProgramThatIsMissingOrExits_IsNotStarted()
 		{
 			string config = Path.GetTempFileName();
-			File.WriteAllText(config, "<configuration><appSettings><add key=\"AgentInstallPath\" value=\"" + Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString()) + "\" /></appSettings></configuration>");
+			string installPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+			File.WriteAllText(config, "<configuration><appSettings><add key=\"AgentInstallPath\" value=\"" + installPath + "\" /></appSettings></configuration>");
 			AppDomainSetup setup = new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory, ConfigurationFile = config };
 			AppDomain domain = AppDomain.CreateDomain("without settings", null, setup);
 			try
@@ -31,11 +33,23 @@ namespace SyreTor.AgentAPI.Tests
 				Proxy proxy = (Proxy)domain.CreateInstanceAndUnwrap(typeof(Proxy).Assembly.FullName, typeof(Proxy).FullName);
 				Assert.Equal(RemotingHelper.DefaultPort, proxy.Port);
 				Assert.False(proxy.StartAgentProcess());
+
+				string clientName;
+				AgentProcNames.TryGetAgentProcName(ProcessNamesParams.ClientEXE, out clientName);
+				Directory.CreateDirectory(installPath);
+				File.Copy("/bin/false", Path.Combine(installPath, clientName));
+				Task<bool> start = Task.Run(() => proxy.StartAgentProcess());
+				Assert.Same(start, await Task.WhenAny(start, Task.Delay(TimeSpan.FromSeconds(30))));
+				Assert.False(await start);
 			}
 			finally
 			{
 				AppDomain.Unload(domain);
 				File.Delete(config);
+				if (Directory.Exists(installPath))
+				{
+					Directory.Delete(installPath, true);
+				}
 			}
 		}
 
