@@ -12,9 +12,9 @@ namespace SyreTor.AgentAPI
 	public interface IObjectSafety 
 	{
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		long GetInterfaceSafetyOptions(ref Guid iid,out int pdwSupportedOptions,out int pdwEnabledOptions);
+		int GetInterfaceSafetyOptions(ref Guid iid,out int pdwSupportedOptions,out int pdwEnabledOptions);
 
 		[MethodImpl(MethodImplOptions.PreserveSig)]
-		long SetInterfaceSafetyOptions(ref Guid iid,int dwOptionSetMask,int dwEnabledOptions);
+		int SetInterfaceSafetyOptions(ref Guid iid,int dwOptionSetMask,int dwEnabledOptions);
 	}
 }

@@ -18,7 +18,7 @@ namespace SyreTor.AgentAPI
 		/// <param name="pdwSupportedOptions">The safety Options supported</param>
 		/// <param name="pdwEnabledOptions">The safety Options enabled</param>
 		/// <returns>Hresult</returns>
-		public long GetInterfaceSafetyOptions(ref Guid iid, out int pdwSupportedOptions, out int pdwEnabledOptions)
+		public int GetInterfaceSafetyOptions(ref Guid iid, out int pdwSupportedOptions, out int pdwEnabledOptions)
 		{
 			pdwSupportedOptions = (int)m_options;
 			pdwEnabledOptions = (int)m_options;
@@ -34,7 +34,7 @@ namespace SyreTor.AgentAPI
 		/// <param name="dwOptionSetMask">Safety options to set</param>
 		/// <param name="dwEnabledOptions">Safety options to enable</param>
 		/// <returns>Hresult</returns>
-		public long SetInterfaceSafetyOptions(ref Guid iid, int dwOptionSetMask, int dwEnabledOptions)
+		public int SetInterfaceSafetyOptions(ref Guid iid, int dwOptionSetMask, int dwEnabledOptions)
 		{
 			return 0;
 		}
