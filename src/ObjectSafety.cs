@@ -6,7 +6,7 @@ namespace SyreTor.AgentAPI
 	public class ObjectSafety : MarshalByRefObject, IObjectSafety 
 	{
 		
-		private ObjectSafetyOptions m_options = (ObjectSafetyOptions)(ObjectSafetyOptions.INTERFACESAFE_FOR_UNTRUSTED_CALLER | ObjectSafetyOptions.INTERFACESAFE_FOR_UNTRUSTED_DATA); //0x3
+		private ObjectSafetyOptions m_options = ObjectSafetyOptions.INTERFACESAFE_FOR_UNTRUSTED_CALLER | ObjectSafetyOptions.INTERFACESAFE_FOR_UNTRUSTED_DATA; //0x3
 
 		/// <summary>
 		/// This method is called by the calling application in order 

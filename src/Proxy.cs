@@ -160,8 +160,7 @@ namespace SyreTor.AgentAPI
         {
             bool toRet = false;
 
-            Process[] apProcesses = null;
-            apProcesses = Process.GetProcesses();
+            Process[] apProcesses = Process.GetProcesses();
             foreach (Process theProcess in apProcesses)
             {
                 try
@@ -245,8 +244,7 @@ namespace SyreTor.AgentAPI
 
         private object[,] GenerateArrayFromEventData(DispatcherEventData eventData)
         {
-            object[,] toRet = null;
-            toRet = new object[eventData.Fields.Count, 2];
+            object[,] toRet = new object[eventData.Fields.Count, 2];
 
             for (int i = 0; i < eventData.Fields.Count; i++)
             {
@@ -283,8 +281,7 @@ namespace SyreTor.AgentAPI
 		{
 			get
 			{
-				int toRet = RemotingHelper.GetPort();
-				return (toRet);
+				return RemotingHelper.GetPort();
 			}
 		}
 
@@ -410,9 +407,7 @@ namespace SyreTor.AgentAPI
 			{
 				port = this.Port;
 			}
-			List<AgentInformation> agentInfo =
-				StartByProcessId_AgentInfo(aComputerName, port, aIsNewSession, -1, aExecuteAsync, aUsername, String.Empty);
-			return (agentInfo);
+			return StartByProcessId_AgentInfo(aComputerName, port, aIsNewSession, -1, aExecuteAsync, aUsername, String.Empty);
 		}
 
         /// <summary>
@@ -430,9 +425,7 @@ namespace SyreTor.AgentAPI
             {
                 port = this.Port;
             }
-            List<AgentInformation> agentInfo =
-                StartByProcessId_AgentInfo(aComputerName, port, aIsNewSession, -1, aExecuteAsync, aUsername, String.Empty, additionalInfo);
-            return (agentInfo);
+            return StartByProcessId_AgentInfo(aComputerName, port, aIsNewSession, -1, aExecuteAsync, aUsername, String.Empty, additionalInfo);
         }
 
 		/// <summary>
@@ -532,8 +525,7 @@ namespace SyreTor.AgentAPI
             {
                 port = this.Port;
             }
-            List<AgentInformation> agentInfo = StartByProcessId_AgentInfo(aComputerName, port, aIsNewSession, -1, false, String.Empty, String.Empty, additionalInfo);
-            return (agentInfo);
+            return StartByProcessId_AgentInfo(aComputerName, port, aIsNewSession, -1, false, String.Empty, String.Empty, additionalInfo);
         }
 		/// <summary>
 		/// Starts available/selected Agent sessions by Computer Name and Process ID, returning results as a table using AgentInformation class as a single record
