@@ -1005,10 +1005,10 @@ namespace SyreTor.AgentAPI
                 remoteModule = RemotingHelper.GetRemoteModule<IHealthMonitor>(aComputerName, aPortNumber, isNoLabelVersion: true);
                 MonitorCheckResult[] results = remoteModule.ExecuteHealthCheck();
 
-                XmlSerializer x = new XmlSerializer(typeof(MonitorCheckResult[]));
+                XmlSerializer serializer = new XmlSerializer(typeof(MonitorCheckResult[]));
                 StringBuilder xmlContent = new StringBuilder();
-                using (StringWriter sr = new StringWriter(xmlContent))
-                    x.Serialize(sr, results);
+                using (StringWriter writer = new StringWriter(xmlContent))
+                    serializer.Serialize(writer, results);
                 toRet = xmlContent.ToString();
             }
             catch
