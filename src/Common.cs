@@ -1,9 +1,5 @@
 using System;
 using System.Runtime.Remoting;
-using System.ServiceProcess;
-using System.Xml.Serialization;
-using SyreTor.Infra;
-using SyreTor.Modules.Common.BaseTypes;
 
 namespace SyreTor.AgentAPI
 {

@@ -1,8 +1,6 @@
 using System;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using SyreTor.BusinessEntities;
-using SyreTor.Modules.Common.Data;
 
 namespace SyreTor.AgentAPI
 {

@@ -1,6 +1,4 @@
 using System;
-using System.Web;
-using System.ServiceProcess;
 
 /// <summary>
 /// Types declarations for Proxy class
