@@ -12,7 +12,7 @@ using Xunit;
 namespace SyreTor.AgentAPI.Tests
 {
 	/// <summary>
-	/// The Proxy's jobs against the Agent stand-in.
+	/// The Proxy's members against the Agent stand-in.
 	/// </summary>
 	public class ProxyTests : IClassFixture<AgentFixture>
 	{
