@@ -173,67 +173,49 @@ namespace SyreTor.AgentAPI
             return (toRet);
         }
 
-		private void StartByDomainNameCallback(IAsyncResult result)
+		/// <summary>
+		/// Ends an async call: the result is set before Completed turns true; a failed call completes with no result.
+		/// </summary>
+		private void CompleteAsyncCall(string callbackName, Func<object> endInvoke)
 		{
 			try
 			{
-				_asyncResult = _startByDomainNameAsync.EndInvoke(result);
+				_asyncResult = endInvoke();
 			}
 			catch (Exception ex)
 			{
-				Log.Warning("Proxy:StartByDomainNameCallback: Error occurred in the async call: {0}", ex.Message);
+				Log.Warning("Proxy:{0}: Error occurred in the async call: {1}", callbackName, ex.Message);
 			}
 			_completed = true;
+		}
+
+		private void StartByDomainNameCallback(IAsyncResult result)
+		{
+			CompleteAsyncCall("StartByDomainNameCallback", () => _startByDomainNameAsync.EndInvoke(result));
 		}
 
 		private void StartByProcessIdCallback(IAsyncResult result)
 		{
-			try
-			{
-				_asyncResult = _startByProcessIdAsync.EndInvoke(result);
-			}
-			catch (Exception ex)
-			{
-				Log.Warning("Proxy:StartByProcessIdCallback: Error occurred in the async call: {0}", ex.Message);
-			}
-			_completed = true;
+			CompleteAsyncCall("StartByProcessIdCallback", () => _startByProcessIdAsync.EndInvoke(result));
 		}
 
 		private void StartByProcessIdAgentInfoCallback(IAsyncResult result)
 		{
-			try
-			{
-				_asyncResult = _startByProcessIdAgentInfoAsync.EndInvoke(result);
-			}
-			catch (Exception ex)
-			{
-				Log.Warning("Proxy:StartByProcessIdAgentInfoCallback: Error occurred in the async call: {0}", ex.Message);
-			}
-			_completed = true;
+			CompleteAsyncCall("StartByProcessIdAgentInfoCallback", () => _startByProcessIdAgentInfoAsync.EndInvoke(result));
 		}
 
 		private void StopCallback(IAsyncResult result)
 		{
-			try
-			{
-				_asyncResult = _stopAsync.EndInvoke(result);
-			}
-			catch (Exception ex)
-			{
-				Log.Warning("Proxy:StopCallback: Error occurred in the async call: {0}", ex.Message);
-			}
-			_completed = true;
+			CompleteAsyncCall("StopCallback", () => _stopAsync.EndInvoke(result));
 		}
         private void GetUsersAndSessionsCallback(IAsyncResult result)
         {
-            _asyncResult = _getUsersAndSessionsAsync.EndInvoke(result);
-            _completed = true;
+            CompleteAsyncCall("GetUsersAndSessionsCallback", () => _getUsersAndSessionsAsync.EndInvoke(result));
         }
 
         private void ExecuteHealthCheckCallback(IAsyncResult result)
         {
-            _asyncResult = _executeHealthCheckAsync.EndInvoke(result);
-            _completed = true;
+            CompleteAsyncCall("ExecuteHealthCheckCallback", () => _executeHealthCheckAsync.EndInvoke(result));
         }
 
         private object[,] GenerateArrayFromEventData(DispatcherEventData eventData)
